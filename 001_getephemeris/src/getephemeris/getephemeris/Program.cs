@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -70,7 +71,7 @@ namespace getephemeris
                     }
                 }
 
-                string ephemerisFtpAddress = "ftp://203.0.113.10:21//CurrentDataFiles/" + filename;
+                string ephemerisFtpAddress = "ftp://" + ConfigurationManager.AppSettings["EphemerisServer"] + "//CurrentDataFiles/" + filename;
 
                 string ftpUserName = "<ftp-user>";
                 string ftpPassword = "<ftp-password>";
