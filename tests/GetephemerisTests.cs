@@ -68,6 +68,19 @@ namespace Tests
             Assert.Equal(new[] { "$PAUSE 0.5", "$QUIT", "" }, script.Skip(script.Length - 3));
         }
 
+        [Fact]
+        public void GpsconsoleRunsTheWrittenScript()
+        {
+            Run("-s");
+
+            var result = Programs.Run(folder, Programs.Gpsconsole, "1 ephemeris");
+
+            Assert.Equal(0, result.ExitCode);
+            Assert.Contains("[STOP] Done", result.Output);
+            Assert.Contains("[EPHEM] Done", result.Output);
+            Assert.Contains("$QUIT", result.Output);
+        }
+
         [Theory]
         [InlineData("-x", EphemerisServer.HttpProxy, "Unknown option.")]
         [InlineData("mellenia", EphemerisServer.HttpProxy, "Unknown parameter.")]
