@@ -33,9 +33,12 @@ def make_certificate():
     key.generate_key(crypto.TYPE_RSA, 2048)
     cert = crypto.X509()
     cert.set_version(2)
+    serial = int.from_bytes(os.urandom(8), "big")
     cert.get_subject().CN = "localhost"
+    # Mono finds a trusted issuer by its name: each clone's certificate gets a name of its own.
+    cert.get_subject().O = "ephemeris server stand-in %016x" % serial
     cert.set_issuer(cert.get_subject())
-    cert.set_serial_number(int.from_bytes(os.urandom(8), "big"))
+    cert.set_serial_number(serial)
     cert.gmtime_adj_notBefore(-3600)
     cert.gmtime_adj_notAfter(10 * 365 * 24 * 3600)
     cert.set_pubkey(key)
