@@ -2,8 +2,8 @@
 // SerialPort. gpsconsole.csproj compiles it in place of System.IO.Ports.SerialPort when gpsconsole
 // is not built on Windows, so that Program.cs runs as it is. Only the members that Program.cs calls
 // are here. The board is on COM1; it answers each "@NAME args" line with "[NAME] Done", hands its
-// four memories out (GEMG, LEMG, GALG, LALG) and takes them in (GEMS, LEMS, GALS, LALS), and sends
-// a data frame once a second between START and STOP.
+// four memories out (GEMG, LEMG, GALG, LALG; silent for one it has not been given) and takes them in
+// (GEMS, LEMS, GALS, LALS), and sends a data frame once a second between START and STOP.
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Text;
@@ -184,10 +184,11 @@ namespace System.IO.Ports
                 case "GALG":
                 case "LALG":
                     byte[] memory;
-                    if (memories.TryGetValue(name.Substring(0, 3), out memory))
+                    if (!memories.TryGetValue(name.Substring(0, 3), out memory))
                     {
-                        Send(memory);
+                        return;
                     }
+                    Send(memory);
                     break;
                 case "GEMS":
                 case "LEMS":

@@ -75,13 +75,14 @@ namespace Tests
             }
             var sent = files.Select(f => File.ReadAllBytes(Path.Combine(folder, f))).ToList();
 
-            var result = Run("@SENDEPHEM\n@GETEPHEM\n@SENDGLOEPHEM\n@GETGLOEPHEM\n@SENDALM\n@GETALM\n@SENDGLOALM\n@GETGLOALM\n$QUIT\n");
+            var result = Run("@GETEPHEM\n@GETGLOEPHEM\n@GETALM\n@GETGLOALM\n@SENDEPHEM\n@GETEPHEM\n@SENDGLOEPHEM\n@GETGLOEPHEM\n@SENDALM\n@GETALM\n@SENDGLOALM\n@GETGLOALM\n$QUIT\n");
 
             Assert.Equal(0, result.ExitCode);
             foreach (string name in new[] { "EPHEM", "GLOEPHEM", "ALM", "GLOALM" })
             {
                 Assert.Contains("[SEND" + name + "] Done", result.Output);
                 Assert.Contains("[GET" + name + "] Done", result.Output);
+                Assert.Matches(@"\[GET" + name + @"\] Err Receiving (Ephemeris|Almanac)\n", result.Output);
             }
             for (int i = 0; i < files.Length; i++)
             {

@@ -445,8 +445,8 @@ namespace gpsconsole
                 try
                 {
                     bytesAvailable = mySerialPort.BytesToRead;
-                    if (bytesAvailable == 0) continue;
                     readTries++;
+                    if (bytesAvailable == 0) { Thread.Sleep(5); continue; }
                     mySerialPort.Read(bufferBytes, nextIndex, bytesAvailable);
                     nextIndex += bytesAvailable;
                     if (nextIndex < 13) continue;
@@ -540,8 +540,8 @@ namespace gpsconsole
                 try
                 {
                     bytesAvailable = mySerialPort.BytesToRead;
-                    if (bytesAvailable == 0) continue;
                     readTries++;
+                    if (bytesAvailable == 0) { Thread.Sleep(5); continue; }
                     mySerialPort.Read(bufferBytes, nextIndex, bytesAvailable);
                     nextIndex += bytesAvailable;
                     if (nextIndex < 13) continue;
@@ -998,8 +998,8 @@ namespace gpsconsole
                 try
                 {
                     bytesAvailable = mySerialPort.BytesToRead;
-                    if (bytesAvailable == 0) continue;
                     readTries++;
+                    if (bytesAvailable == 0) { Thread.Sleep(5); continue; }
                     mySerialPort.Read(bufferBytes, nextIndex, bytesAvailable);
                     nextIndex += bytesAvailable;
                     if (nextIndex < 13) continue;
@@ -1092,8 +1092,8 @@ namespace gpsconsole
                 try
                 {
                     bytesAvailable = mySerialPort.BytesToRead;
-                    if (bytesAvailable == 0) continue;
                     readTries++;
+                    if (bytesAvailable == 0) { Thread.Sleep(5); continue; }
                     mySerialPort.Read(bufferBytes, nextIndex, bytesAvailable);
                     nextIndex += bytesAvailable;
                     if (nextIndex < 13) continue;
