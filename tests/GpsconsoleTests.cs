@@ -52,7 +52,7 @@ namespace Tests
         [Fact]
         public void ClientCommandsRunInThePC()
         {
-            var result = Run("$ECHO hello board\n$SYNCTIME\n@SYNCTIME\n$QUIET x\n$PAUSE x\n$PAUSE 0.5\n$QUIET 1\n@GSTP\n$PAUSE 0.5\n$QUIT\n", "115200 +t");
+            var result = Run("$ECHO hello board\n$SYNCTIME\n@SYNCTIME\n$QUIET x\n$PAUSE x\n$PAUSE 0.5\n$QUIET 1\n@START\n$PAUSE \"[DATA] 1\"\n@GSTP\n$PAUSE 0.5\n$QUIT\n", "115200 +t");
 
             Assert.Equal(0, result.ExitCode);
             Assert.Matches(@"\[\d\d \d+ \d+ \d+:\d\d:\d\d\.\d{4}\] hello board\n", result.Output);
@@ -62,6 +62,7 @@ namespace Tests
             Assert.Contains("Invalid PAUSE arguments", result.Output);
             Assert.Contains("Pausing for 0.5 seconds", result.Output);
             Assert.DoesNotContain("[GSTP] Done", result.Output);
+            Assert.DoesNotContain("[DATA] 1\n", result.Output);
             Assert.DoesNotContain("Options:", result.Output);
         }
 

@@ -1396,6 +1396,11 @@ namespace gpsconsole
                     else
                     {
                         myStreamWriter.Write(s);
+                        if (pauseOnStringDetected)
+                        {
+                            pauseOnStringDetected = false;
+                            pauseOnString = false;
+                        }
                     }
 
                     if (!isReading && s.StartsWith("$DATASTART"))
