@@ -11,8 +11,8 @@ namespace Tests
         static readonly string Configuration = Path.GetFileName(Path.GetDirectoryName(TestsBin));
         public static readonly string Root = Path.GetFullPath(Path.Combine(TestsBin, "..", "..", "..", ".."));
 
-        public static readonly string Getephemeris = Built("001_getephemeris/src/getephemeris/getephemeris", "getephemeris.exe");
-        public static readonly string Gpsconsole = Built("002_part/src", "gpsconsole.exe");
+        public static readonly string Getephemeris = Built("getephemeris", "getephemeris.exe");
+        public static readonly string Gpsconsole = Built("gpsconsole", "gpsconsole.exe");
 
         static string Built(string folder, string exe)
         {
