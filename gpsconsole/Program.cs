@@ -54,20 +54,20 @@ namespace gpsconsole
                         comPortName));
                 }
 
-                string arg1 = args[1];
-                if (!File.Exists(arg1))
+                string scriptFileName = args[1];
+                if (!File.Exists(scriptFileName))
                 {
-                    arg1 = arg1 + ".gc";
-                    if (!File.Exists(arg1))
+                    scriptFileName = scriptFileName + ".gc";
+                    if (!File.Exists(scriptFileName))
                     {
-                        throw new Exception(string.Format("File \"{0}\" does not exist.", arg1));
+                        throw new Exception(string.Format("File \"{0}\" does not exist.", scriptFileName));
                     }
                 }
-                string logFileName = Path.GetFileNameWithoutExtension(arg1) + "_" + (startTime + stopWatch.Elapsed).ToString("yyyyMMddHHmmss") + ".log";
+                string logFileName = Path.GetFileNameWithoutExtension(scriptFileName) + "_" + (startTime + stopWatch.Elapsed).ToString("yyyyMMddHHmmss") + ".log";
                 myStreamWriter = new StreamWriter(logFileName);
                 myStreamWriter.AutoFlush = true;
 
-                string[] file = File.ReadAllLines(arg1);
+                string[] file = File.ReadAllLines(scriptFileName);
                 file = file.Select(s => s.TrimStart()).ToArray(); //remove leading white space
                 file = file.Where(s => !s.StartsWith("#") && !string.IsNullOrEmpty(s)).ToArray(); //remove comment and empty lines
 
@@ -158,14 +158,14 @@ namespace gpsconsole
 
             string[] tokens = command.Split(new[] { "@", "$", " " }, StringSplitOptions.RemoveEmptyEntries);
 
-            string commandz;
+            string commandLine;
             if (command.StartsWith("@"))
             {
-                commandz = "@" + string.Join(" ", tokens) + "\r\n";
+                commandLine = "@" + string.Join(" ", tokens) + "\r\n";
             }
             else if (command.StartsWith("$"))
             {
-                commandz = "$" + string.Join(" ", tokens) + "\r\n";
+                commandLine = "$" + string.Join(" ", tokens) + "\r\n";
             }
             else
             {
@@ -178,8 +178,8 @@ namespace gpsconsole
 
             string now = FormTimeString(enableTimeStamp);
 
-            Console.Write(now + commandz);
-            myStreamWriter.Write(now + commandz);
+            Console.Write(now + commandLine);
+            myStreamWriter.Write(now + commandLine);
 
             if (tokens.Contains("START"))
             {
@@ -238,11 +238,11 @@ namespace gpsconsole
             {
                 if (command.StartsWith("@"))
                 {
-                    commandz = "@GTIM " + DateTime.UtcNow.ToString("yyyy M d H mm ss") + "\r\n";
+                    commandLine = "@GTIM " + DateTime.UtcNow.ToString("yyyy M d H mm ss") + "\r\n";
                 }
                 else if (command.StartsWith("$"))
                 {
-                    commandz = "@TIME " + DateTime.UtcNow.ToString("yyyy M d H mm ss") + "\r\n";
+                    commandLine = "@TIME " + DateTime.UtcNow.ToString("yyyy M d H mm ss") + "\r\n";
                 }
             }
             else if (tokens.Contains("KILL"))
@@ -381,7 +381,7 @@ namespace gpsconsole
                 }
             }
 
-            mySerialPort.Write(commandz);
+            mySerialPort.Write(commandLine);
         }
 
         public static void GetEphemeris()
@@ -430,10 +430,6 @@ namespace gpsconsole
                 return;
             }
 
-            string ending = "[GEMG] Done";
-
-            byte[] bendMarker = Encoding.ASCII.GetBytes(ending);
-            string endMarker = Encoding.ASCII.GetString(bendMarker);
             mySerialPort.Write("@GEMG\r\n");
             bool isReady = false;
             int bytesAvailable = 0;
@@ -464,14 +460,12 @@ namespace gpsconsole
 
             if (!isReady)
             {
-                string currentTimez = "[GETEPHEM] Err Receiving Ephemeris";
                 Console.ForegroundColor = ConsoleColor.Red;
-                Console.WriteLine(currentTime + currentTimez);
+                Console.WriteLine(currentTime + "[GETEPHEM] Err Receiving Ephemeris");
                 Console.ResetColor();
                 return;
             }
-            string cts = "[GETEPHEM] Done";
-            Console.WriteLine(currentTime + cts);
+            Console.WriteLine(currentTime + "[GETEPHEM] Done");
 
             BinaryWriter output = new BinaryWriter(File.Open("ephem.gpsepm", FileMode.Create));
             if (nextIndex >= 13)
@@ -525,10 +519,6 @@ namespace gpsconsole
                 return;
             }
 
-            string ending = "[LEMG] Done";
-
-            byte[] bendMarker = Encoding.ASCII.GetBytes(ending);
-            string endMarker = Encoding.ASCII.GetString(bendMarker);
             mySerialPort.Write("@LEMG\r\n");
             bool isReady = false;
             int bytesAvailable = 0;
@@ -559,14 +549,12 @@ namespace gpsconsole
 
             if (!isReady)
             {
-                string currentTimez = "[GETGLOEPHEM] Err Receiving Ephemeris";
                 Console.ForegroundColor = ConsoleColor.Red;
-                Console.WriteLine(currentTime + currentTimez);
+                Console.WriteLine(currentTime + "[GETGLOEPHEM] Err Receiving Ephemeris");
                 Console.ResetColor();
                 return;
             }
-            string cts = "[GETGLOEPHEM] Done";
-            Console.WriteLine(currentTime + cts);
+            Console.WriteLine(currentTime + "[GETGLOEPHEM] Done");
 
             BinaryWriter output = new BinaryWriter(File.Open("ephem.glnepm", FileMode.Create));
             if (nextIndex >= 13)
@@ -983,10 +971,6 @@ namespace gpsconsole
                 return;
             }
 
-            string ending = "[GALG] Done";
-
-            byte[] bendMarker = Encoding.ASCII.GetBytes(ending);
-            string endMarker = Encoding.ASCII.GetString(bendMarker);
             mySerialPort.Write("@GALG\r\n");
             bool isReady = false;
             int bytesAvailable = 0;
@@ -1017,14 +1001,12 @@ namespace gpsconsole
 
             if (!isReady)
             {
-                string currentTimez = "[GETALM] Err Receiving Almanac";
                 Console.ForegroundColor = ConsoleColor.Red;
-                Console.WriteLine(currentTime + currentTimez);
+                Console.WriteLine(currentTime + "[GETALM] Err Receiving Almanac");
                 Console.ResetColor();
                 return;
             }
-            string cts = "[GETALM] Done";
-            Console.WriteLine(currentTime + cts);
+            Console.WriteLine(currentTime + "[GETALM] Done");
 
             BinaryWriter output = new BinaryWriter(File.Open("alm.gpsalm", FileMode.Create));
             if (nextIndex >= 13)
@@ -1077,10 +1059,6 @@ namespace gpsconsole
                 return;
             }
 
-            string ending = "[LALG] Done";
-
-            byte[] bendMarker = Encoding.ASCII.GetBytes(ending);
-            string endMarker = Encoding.ASCII.GetString(bendMarker);
             mySerialPort.Write("@LALG\r\n");
             bool isReady = false;
             int bytesAvailable = 0;
@@ -1111,14 +1089,12 @@ namespace gpsconsole
 
             if (!isReady)
             {
-                string currentTimez = "[GETGLOALM] Err Receiving Almanac";
                 Console.ForegroundColor = ConsoleColor.Red;
-                Console.WriteLine(currentTime + currentTimez);
+                Console.WriteLine(currentTime + "[GETGLOALM] Err Receiving Almanac");
                 Console.ResetColor();
                 return;
             }
-            string cts = "[GETGLOALM] Done";
-            Console.WriteLine(currentTime + cts);
+            Console.WriteLine(currentTime + "[GETGLOALM] Done");
 
             BinaryWriter output = new BinaryWriter(File.Open("alm.glnalm", FileMode.Create));
             if (nextIndex >= 13)
@@ -1427,7 +1403,6 @@ namespace gpsconsole
             string version = fileVersionInfo.FileVersion;
 
             string strVersionMsg = string.Format("Version: {0}", version);
-            DateTime lastWriteTime = new FileInfo(assembly.Location).LastWriteTime;
             string title = ((AssemblyTitleAttribute)assembly.GetCustomAttributes(typeof(AssemblyTitleAttribute), false)[0]).Title;
             string company = ((AssemblyCompanyAttribute)assembly.GetCustomAttributes(typeof(AssemblyCompanyAttribute), false)[0]).Company;
             string strCopyright = ((AssemblyCopyrightAttribute)assembly.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false)[0]).Copyright;
