@@ -28,7 +28,7 @@ namespace getephemeris
                     throw new Exception("Internet connection is unavailable.");
                 }
 
-                bool woptflag = false;
+                bool writeScript = false;
 
                 foreach (string s in args)
                 {
@@ -36,7 +36,7 @@ namespace getephemeris
                     {
                         if (s[1] == 's')
                         {
-                            woptflag = true;
+                            writeScript = true;
                         }
                         else
                         {
@@ -99,10 +99,9 @@ namespace getephemeris
 
                 using (FileStream writer = new FileStream(filename, FileMode.Create))
                 {
-                    long length = response.ContentLength;
                     int bufferSize = 2048;
                     int readCount;
-                    byte[] buffer = new byte[2048];
+                    byte[] buffer = new byte[bufferSize];
 
                     readCount = responseStream.Read(buffer, 0, bufferSize);
                     while (readCount > 0)
@@ -110,16 +109,14 @@ namespace getephemeris
                         writer.Write(buffer, 0, readCount);
                         readCount = responseStream.Read(buffer, 0, bufferSize);
                     }
-
-                    writer.Name.ToString();
                 }
 
                 // Personalization
-                if (woptflag == true)
+                if (writeScript == true)
                 {
                     using (FileStream outFile = new FileStream(filename, FileMode.Open))
                     {
-                        // String that identifies the GPS console script will be generate herr
+                        // String that identifies the GPS console script will be generated here
                         filename = "ephemeris.gc";
                         using (StreamWriter scriptWriter = new StreamWriter(filename))
                         {
@@ -137,10 +134,9 @@ namespace getephemeris
                             scriptWriter.WriteLine("# Inject Extended Ephemeris into GPS board");
                             scriptWriter.Write("@EPHEM,");
 
-                            long length = response.ContentLength;
                             int bufferSize = 2048;
                             int readCount;
-                            byte[] buffer = new byte[2048];
+                            byte[] buffer = new byte[bufferSize];
 
                             readCount = outFile.Read(buffer, 0, bufferSize);
                             while (readCount > 0)
